@@ -553,7 +553,6 @@ namespace NDIRSensorUpgradeHost
             {
                 if (serialPort != null && serialPort.IsOpen)
                 {
-                    SetStatusSafe("恢复原波特率");
                     AppendLogSafe(Color.DarkOrange, "升级结束，按参考版流程恢复上位机串口到 {0}。", originalBaudRate);
                     ChangeHostBaudRate(originalBaudRate);
                     Thread.Sleep(StartRepeat);
