@@ -3,5 +3,6 @@
 set -e
 cd "$(dirname "$0")"
 bash build.sh
-runner="$(dotnet nuget locals global-packages --list | sed -n 's/^global-packages: //p')xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+packages="$(dotnet nuget locals global-packages --list | sed -n 's/^global-packages: //p')"
+runner="${packages%/}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 xvfb-run -a env LD_PRELOAD="$PWD/out/ptyshim.so" mono "$runner" out/NDIRSensorUpgradeHost.Tests.dll -noshadow -parallel none
