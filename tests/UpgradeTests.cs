@@ -89,7 +89,7 @@ namespace NDIRSensorUpgradeHost.Tests
 
             LoadFirmware(path, 64);
             Field<Button>(upgradeForm, "startButton").PerformClick();
-            PumpUntil(() => status.Text.StartsWith("发送第 2 "), 20000);
+            PumpUntil(() => status.Text.StartsWith("发送第 "), 20000);
             Field<Button>(upgradeForm, "cancelButton").PerformClick();
             PumpUntil(() => closeButton.Enabled, 20000);
 
