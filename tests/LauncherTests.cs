@@ -27,8 +27,7 @@ namespace NDIRSensorUpgradeHost.Tests
         [Fact]
         public void InjectAddsOneButtonBesideThePortCombo()
         {
-            Assembly tool = Assembly.LoadFrom(Path.Combine(outputFolder, "NDIR Sensor Evaluation Tool.original.exe"));
-            using (Form mainForm = (Form)Activator.CreateInstance(tool.GetType("NDIRSensorTool.MainForm", true)))
+            using (Form mainForm = CreateToolForm())
             {
                 UpgradeInjector.Inject(mainForm);
                 UpgradeInjector.Inject(mainForm);
@@ -48,6 +47,15 @@ namespace NDIRSensorUpgradeHost.Tests
                 Assert.NotNull(UpgradeInjector.FindControlByName<Button>(mainForm.First, "iapUpgradeButton"));
                 Assert.Null(UpgradeInjector.FindControlByName<Button>(mainForm.Second, "iapUpgradeButton"));
             }
+        }
+
+        /// <summary>
+        /// Loads the tool stand-in beside the tests and creates its main form, as Program does.
+        /// </summary>
+        internal static Form CreateToolForm()
+        {
+            Assembly tool = Assembly.LoadFrom(Path.Combine(outputFolder, "NDIR Sensor Evaluation Tool.original.exe"));
+            return (Form)Activator.CreateInstance(tool.GetType("NDIRSensorTool.MainForm", true));
         }
 
         private static string RunSmokeTest(string folder)

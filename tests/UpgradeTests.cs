@@ -145,8 +145,7 @@ namespace NDIRSensorUpgradeHost.Tests
                 Start("mono", "\"" + Path.Combine(outputFolder, "NDIRSensorDeviceStandIn.exe") + "\" " + devicePort + " " + DeviceImage);
             }
 
-            Assembly tool = Assembly.LoadFrom(Path.Combine(outputFolder, "NDIR Sensor Evaluation Tool.original.exe"));
-            toolForm = (Form)Activator.CreateInstance(tool.GetType("NDIRSensorTool.MainForm", true));
+            toolForm = LauncherTests.CreateToolForm();
             Branding.Apply(toolForm);
             UpgradeInjector.Inject(toolForm);
             toolForm.Show();

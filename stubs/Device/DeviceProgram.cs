@@ -76,9 +76,13 @@ namespace NDIRSensorUpgradeHost
                 }
 
                 int length = 0;
-                if (buffer[1] == 0x01 && buffer.Count >= 12 && IsValidFrame(12))
+                if (buffer[1] == 0x01)
                 {
-                    length = 12;
+                    if (buffer.Count < 12)
+                    {
+                        return;
+                    }
+                    length = IsValidFrame(12) ? 12 : 0;
                 }
                 else if (buffer[1] == 0x02)
                 {
@@ -92,10 +96,6 @@ namespace NDIRSensorUpgradeHost
                     {
                         return;
                     }
-                }
-                else if (buffer[1] == 0x01 && buffer.Count < 12)
-                {
-                    return;
                 }
 
                 if (length == 0)
