@@ -72,12 +72,12 @@ namespace NDIRSensorUpgradeHost
         }
 
         /// <summary>
-        /// While an upgrade runs, closing only requests cancellation and keeps the form open. The
-        /// worker then ends, and a second close goes through.
+        /// While an upgrade runs or the port is not yet handed back, closing only requests
+        /// cancellation and keeps the form open. Once the port is handed back, a close goes through.
         /// </summary>
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
-            if (running)
+            if (running || serialHooked)
             {
                 running = false;
                 AppendLog(Color.DarkOrange, "正在取消升级，请稍候...");

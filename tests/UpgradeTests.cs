@@ -91,9 +91,13 @@ namespace NDIRSensorUpgradeHost.Tests
             Field<Button>(upgradeForm, "startButton").PerformClick();
             PumpUntil(() => status.Text.StartsWith("发送第 "), 20000);
             Field<Button>(upgradeForm, "cancelButton").PerformClick();
+            // A close while the worker still hands the port back is refused.
+            upgradeForm.Close();
+            Assert.False(upgradeForm.IsDisposed);
             PumpUntil(() => closeButton.Enabled, 20000);
 
             Assert.Equal("已取消", status.Text);
+            Assert.True(Field<System.Windows.Forms.Timer>(toolForm, "pollTimer").Enabled);
             Assert.False(File.Exists(DeviceImage));
             Assert.Equal(9600, Field<SerialPort>(toolForm, "serialPort").BaudRate);
             Assert.True(Field<SerialPort>(toolForm, "serialPort").IsOpen);
