@@ -526,7 +526,7 @@ namespace NDIRSensorUpgradeHost
                 baudChangedForUpgrade = true;
                 // After reopening, the code waits 300 ms, then discards anything sent or received
                 // during the switch before the handshake.
-                Thread.Sleep(StartRepeat);
+                Thread.Sleep(300);
                 ClearSerialBuffers();
                 RefreshPortSummarySafe();
                 AppendLogSafe(Color.ForestGreen, "串口已切换到 {0}，准备发送升级握手。", UpgradeBaudRate);
@@ -555,7 +555,7 @@ namespace NDIRSensorUpgradeHost
                 {
                     AppendLogSafe(Color.DarkOrange, "升级结束，按参考版流程恢复上位机串口到 {0}。", originalBaudRate);
                     ChangeHostBaudRate(originalBaudRate);
-                    Thread.Sleep(StartRepeat);
+                    Thread.Sleep(300);
                     ClearSerialBuffers();
                     RefreshPortSummarySafe();
                     AppendLogSafe(Color.DarkOrange, "串口已恢复到 {0}。", originalBaudRate);
