@@ -1007,8 +1007,7 @@ namespace NDIRSensorUpgradeHost
             currentPackageValueLabel.Text = currentPackage + " / " + totalPackageCount;
             // Progress is in thousandths to match the bar's 0–1000 range. Example: 2500 of 5000
             // bytes gives 500.
-            int value = (int)Math.Max(0L, Math.Min(1000L, confirmed * 1000L / firmwareData.Length));
-            progressBar.Value = value;
+            progressBar.Value = (int)Math.Max(0L, Math.Min(1000L, confirmed * 1000L / firmwareData.Length));
             TimeSpan elapsed = elapsedWatch == null ? TimeSpan.Zero : elapsedWatch.Elapsed;
             elapsedValueLabel.Text = elapsed == TimeSpan.Zero ? "--" : FormatDuration(elapsed);
             estimateValueLabel.Text = EstimateRemainingTime(remaining);
